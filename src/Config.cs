@@ -1,16 +1,11 @@
-using ValleTo.Devices;
 using ValleTo.helper;
-using ValleTo.NT68521;
-using ValleTo.UI;
 using Newtonsoft.Json;
-using RsHub.net.device.via;
 using System;
 using System.IO;
 using System.Linq;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
-using static ValleTo.helper.Utility;
 
 namespace ValleTo
 {

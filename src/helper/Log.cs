@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using ValleTo.ui.model;
 using ICSharpCode.SharpZipLib.Zip;
 using log4net;
 using log4net.Appender;

@@ -9,11 +9,11 @@ namespace ValleTo.update
     /// </summary>
     class RealTekBuilder : IUpdaterBuilder
     {
-        private RealTek _realTek;
+        private RealTekGen1 _realTek;
 
         public RealTekBuilder(MainWindow w)
         {
-            _realTek = new RealTek(w);
+            _realTek = new RealTekGen1(w);
         }
 
         /// <summary>

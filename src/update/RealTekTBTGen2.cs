@@ -66,42 +66,6 @@ namespace ValleTo.update
                 UpdateSuccessCallback?.Invoke();
         }
 
-        //TBT 
-        private async Task<bool> UpdateTBT()//PD DMC GR
-        {
-            // Default estimate of 8 minutes for the progress curve, lowered to 2 when GR is
-            // skipped.
-            bool ret = false;
-            int duration = 8;
-            fakeProgress = 0;
-            // A binary that is already current is deleted so that the single update command
-            // flashes only what is new.
-            if (HasNewPD == false)
-            {
-                System.IO.File.Delete(ToolPath + TOOL_PD_FOLDER + @"\" + TOOL_PD_BIN);
-            }
-            if (HasNewDMC == false)
-            {
-                System.IO.File.Delete(ToolPath + TOOL_DMC_FOLDER + @"\" + TOOL_DMC_BIN);
-            }
-            if (HasNewGR == false)
-            {
-                duration = 2; //without GR update 2 minutes
-                System.IO.File.Delete(ToolPath + TOOL_GR_FOLDER + @"\" + TOOL_GR_BIN);
-            }
-            // Not awaited: the progress runs beside the flash and is stopped by setting
-            // fakeProgress to 100 below.
-            DoFakeProgressWithEasingAsync(System.TimeSpan.FromMinutes(duration));
-
-            ret = await Task.Run(() => cmdProcess(TBT_CMD_TBT_UPDATE));
-
-            // Waits for the device to come back before the next stage talks to it.
-            await Task.Delay(REWAKE_TIME);
-
-            fakeProgress = 100;
-            return ret;
-        }
-
         /// <summary>
         /// Both tools must be ready; stops at the first one that fails.
         /// </summary>

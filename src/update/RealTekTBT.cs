@@ -249,7 +249,6 @@ namespace ValleTo.update
             return ret;
         }
 
-
         public override bool CanUpdate()
         {
             return HasNewPD || HasNewDMC || HasNewGR || HasNewScalar;

@@ -3,7 +3,6 @@
 // members that update/RealTekGen1.cs calls are here.
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace RsHub
 {
@@ -11,9 +10,6 @@ namespace RsHub
     {
         private const int BankSize = 65536;
         private const int PageSize = 256;
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate void ProgressCallback(int percent);
 
         private byte[] flash = new byte[256 * BankSize];
         private uint selectedDevice;
@@ -167,7 +163,7 @@ namespace RsHub
         /// Sends the PD image in ten parts and reports the percent sent through the native
         /// callback; 0 on success, 1 when the file is missing.
         /// </summary>
-        public int UpdatePD(string path, IntPtr progressCallback)
+        public unsafe int UpdatePD(string path, IntPtr progressCallback)
         {
             if (!File.Exists(path))
             {
@@ -176,7 +172,7 @@ namespace RsHub
 
             using var image = File.OpenRead(path);
             byte[] part = new byte[image.Length / 10 + 1];
-            ProgressCallback report = Marshal.GetDelegateForFunctionPointer<ProgressCallback>(progressCallback);
+            var report = (delegate* unmanaged[Stdcall]<int, void>)progressCallback;
             for (int percent = 10; percent <= 100; percent += 10)
             {
                 image.ReadExactly(part, 0, (int)Math.Min(part.Length, image.Length - image.Position));

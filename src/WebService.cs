@@ -443,6 +443,12 @@ namespace ValleTo
             {
                 try
                 {
+                    if (i > 0) // a request that was sent can't be sent again, so each retry sends a copy
+                    {
+                        HttpWebRequest sent = httpWebRequest;
+                        httpWebRequest = CreateHttpWebRequest(sent.RequestUri.ToString(), null, null, "", sent.Method, sent.Timeout, sent.KeepAlive);
+                        httpWebRequest.Headers = sent.Headers;
+                    }
                     if (postData != string.Empty) // POST
                     {
                         StreamWriter stramWriter = new StreamWriter(httpWebRequest.GetRequestStream())

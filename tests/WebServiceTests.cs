@@ -101,6 +101,27 @@ namespace ValleTo.Tests
         }
 
         [Fact]
+        public async Task QueryRetriesWithTheSameDataAndHeadersAfterAFailedAttempt()
+        {
+            // The first attempt gets no answer before its timeout.
+            var answer = Task.Run(async () =>
+            {
+                HttpListenerContext unanswered = await listener.GetContextAsync();
+                var second = await Answer(200, System.Text.Encoding.UTF8.GetBytes("{\"result_code\":200}"));
+                unanswered.Response.Abort();
+                return second;
+            });
+            HttpWebRequest request = WebService.CreateHttpWebRequest(url + "latestVersion", new Dictionary<string, string> { { "Signature", "c2lnbg==" } },
+                "application/json", "application/json", "POST", 500);
+
+            Assert.Equal("{\"result_code\":200}", await WebService.Query(request, "{\"model\":\"SW242Q\"}"));
+            var (sent, body) = await answer;
+            Assert.Equal("c2lnbg==", sent.Headers["Signature"]);
+            Assert.Equal("application/json", sent.ContentType);
+            Assert.Equal("{\"model\":\"SW242Q\"}", System.Text.Encoding.UTF8.GetString(body));
+        }
+
+        [Fact]
         public void GenerateHmacSha1SignsAsTheServerChecks()
         {
             // RFC 2202, test case 2.

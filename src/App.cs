@@ -150,8 +150,11 @@ namespace ValleTo
                 {
                     // copy need update file include folder
                     Log.Debug("Copy start");
-                    ReplaceFileWithRetry(Config.PackagePath + @"\Lib\", path + @"\Lib");
-                    ReplaceFileWithRetry(Config.PackagePath, path);
+                    if (!ReplaceFileWithRetry(Config.PackagePath + @"\Lib\", path + @"\Lib") || !ReplaceFileWithRetry(Config.PackagePath, path))
+                    {
+                        Log.Error("copy need update file fail");
+                        return false;
+                    }
                     // delete need update file
                     try
                     {

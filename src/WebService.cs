@@ -93,6 +93,8 @@ namespace ValleTo
                         else
                         {
                             Log.Debug("UZIP package failed");
+                            checkUpdate.Visibility = System.Windows.Visibility.Collapsed;
+                            startUpdate.Visibility = System.Windows.Visibility.Visible;
                         }
                     }
                     else

@@ -71,7 +71,17 @@ namespace ValleTo.update
         private void Nova_updateFW()
         { 
          
-            if(!WriteDataToFlashNova())
+            bool written;
+            try
+            {
+                written = WriteDataToFlashNova();
+            }
+            catch (Exception e)
+            {
+                Log.Debug("Nova write flash error: " + e.Message);
+                written = false;
+            }
+            if(!written)
             {
                 base.Window.Dispatcher.Invoke(() =>
                 {
@@ -138,7 +148,7 @@ namespace ValleTo.update
             //write data to flash
             this.novaConductor.SetExntend(0);
 
-            FileStream fs = new FileStream(this.FilePathScalar, FileMode.Open, FileAccess.Read);
+            using FileStream fs = new FileStream(this.FilePathScalar, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             Int64 fileLen = fs.Length;
             long len = 0;
@@ -203,6 +213,7 @@ namespace ValleTo.update
             if (!this.novaConductor.BulkProgram(writeAddr, buf, true))
             {
                 Log.Debug("clean boot area fail");
+                return false;
             }
 
             //get which area page to clean and clean one page

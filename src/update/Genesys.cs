@@ -51,7 +51,15 @@ namespace ValleTo.update
 			if (!this.isLeave && this.glProcess != null)
 			{
 				Log.Debug("force stop Genesys tool process");
-				this.glProcess.Kill();
+				try
+				{
+					this.glProcess.Kill();
+				}
+				catch (InvalidOperationException)
+				{
+					// Exited has already disposed it.
+					Log.Debug("Genesys tool process already exited");
+				}
 				// The batch file starts the tool as its own process, so killing cmd.exe alone
 				// would leave it running; GetProcessesByName takes the name without ".exe".
 				Process[] processesByName = Process.GetProcessesByName("GLHubUpdateToolCli.exe".Replace(".exe", ""));
@@ -193,8 +201,9 @@ namespace ValleTo.update
 		{
 			try
 			{
-				Log.Debug(string.Format("exit GL update tool with exitcode={0}", this.glProcess.ExitCode));
-				this.glProcess.Dispose();
+				Process process = (Process)sender;
+				Log.Debug(string.Format("exit GL update tool with exitcode={0}", process.ExitCode));
+				process.Dispose();
 			}
 			catch (Exception ex)
 			{

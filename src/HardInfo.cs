@@ -17,7 +17,11 @@ namespace ValleTo
             {
                 try
                 {
-                    _managementObject = searcher.Get().Cast<ManagementObject>();
+                    // Read at once, so a failed query lands in the catch and not in a getter.
+                    using (ManagementObjectCollection collection = searcher.Get())
+                    {
+                        _managementObject = collection.Cast<ManagementObject>().ToList();
+                    }
                 }
                 catch
                 {

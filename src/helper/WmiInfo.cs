@@ -31,7 +31,11 @@ namespace ValleTo.helper
 			{
 				try
 				{
-					_managementObject = searcher.Get().Cast<ManagementObject>();
+					// Read at once, so a failed query lands in the catch and not in a getter.
+					using (ManagementObjectCollection collection = searcher.Get())
+					{
+						_managementObject = collection.Cast<ManagementObject>().ToList();
+					}
 				}
 				catch
 				{

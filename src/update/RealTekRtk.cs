@@ -132,7 +132,7 @@ namespace ValleTo.update
                         progress = 100; // 最大到100
                     }
                     //根据log判断是否完成了PD更新
-                    progress = log.Contains("Install PD Success") ? 20 : progress + 1;
+                    else progress = log.Contains("Install PD Success") ? 20 : progress + 1;
                 }
                 else //display scalar update
                 {

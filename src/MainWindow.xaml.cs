@@ -461,7 +461,7 @@ namespace ValleTo
             Log.Info(string.Format("GetMonitorInfo, Config.Ft_DbgFakeDevice : {0}", Config.Ft_DbgFakeDevice));
             Monitor.EnumMonitors();
 
-            TskCBHelper.ExecuteDelay(2000);
+            await TskCBHelper.ExecuteDelay(2000);
 
             List<Monitor> monitors = Monitor.GetMonitorsAndFeatures();
 
@@ -590,6 +590,7 @@ namespace ValleTo
             catch (Exception e)
             {
                 Log.Error("checkFirmware Exception:" + e.Message); //Could not connect remote to the end point
+                WarningPage(Config.Step1, CultureHelper.Translate("Download_fail"), ErrorState.Close);
                 return false;
             }
 

@@ -200,7 +200,7 @@ namespace ValleTo.update
                     RedirectStandardOutput = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = false,
-                    CreateNoWindow = false
+                    CreateNoWindow = true
                 };
 
                 // Kept in a field so WindowClose can kill the running tool.

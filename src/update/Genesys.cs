@@ -51,15 +51,7 @@ namespace ValleTo.update
 			if (!this.isLeave && this.glProcess != null)
 			{
 				Log.Debug("force stop Genesys tool process");
-				try
-				{
-					this.glProcess.Kill();
-				}
-				catch (InvalidOperationException)
-				{
-					// Exited has already disposed it.
-					Log.Debug("Genesys tool process already exited");
-				}
+				this.KillProcess(this.glProcess);
 				// The batch file starts the tool as its own process, so killing cmd.exe alone
 				// would leave it running; GetProcessesByName takes the name without ".exe".
 				Process[] processesByName = Process.GetProcessesByName("GLHubUpdateToolCli.exe".Replace(".exe", ""));
